@@ -161,7 +161,7 @@ namespace SimpleFFMPEG
                     commandLine = "\"" + ffmpegPath + "\" -i \"" + inputFile + "\" " +
                         "-bf 16 -pass 1 -vcodec libx264 " +
                         "-vpre \"" + ffmpegPresetPath + "\\libx264-fastfirstpass.ffpreset\" " +
-                        "-b 2000k -bt 2000k -r " + outputFPS + " -threads 0 -f mp4 " +
+                        "-b 2400k -bt 2400k -r " + outputFPS + " -threads 0 -f mp4 " +
                         "-y NUL";
 
                     commandLine += " & ";
