@@ -23,13 +23,13 @@ namespace SimpleFFMPEG.Tests
 
         //Start a process in the test's folder; press Return on the program's message boxes until it exits:
 
-        static Process Run(string file, string arguments, bool pressReturn, bool readErrors = false)
+        static Process Run(string file, string arguments, bool pressReturn, bool readOutput = false)
         {
             ProcessStartInfo info = new ProcessStartInfo(file, arguments);
             info.UseShellExecute = false;
             info.WorkingDirectory = folder;
-            info.RedirectStandardOutput = readErrors;
-            info.RedirectStandardError = readErrors;
+            info.RedirectStandardOutput = readOutput;
+            info.RedirectStandardError = readOutput;
             Process process = Process.Start(info);
             for (int second = 0; !process.WaitForExit(1000); second++)
             {
@@ -49,15 +49,7 @@ namespace SimpleFFMPEG.Tests
 
         static string Probe(string file)
         {
-            Process process = Process.Start(new ProcessStartInfo("ffprobe", "-v error -show_entries stream=codec_name,width,height,r_frame_rate -of compact \"" + file + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                WorkingDirectory = folder,
-            });
-            string streams = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return streams;
+            return Run("ffprobe", "-v error -show_entries stream=codec_name,width,height,r_frame_rate -of compact \"" + file + "\"", false, true).StandardOutput.ReadToEnd();
         }
 
         [Fact]
