@@ -251,14 +251,20 @@ namespace SimpleFFMPEG
         private static void executeCMD(string Command)
         {
             // /C makes cmd exit when the batch ends. WaitForExit blocks the calling thread until
-            // every pass is done, so the completion message appears only after the last step.
+            // every pass is done, so the completion message appears only after the last step, and
+            // only if that step succeeded.
             ProcessStartInfo ProcessInfo = new ProcessStartInfo("cmd","/C " + Command);
             ProcessInfo.CreateNoWindow = false;
             ProcessInfo.UseShellExecute = false;
 
             Process process = Process.Start(ProcessInfo);
             process.WaitForExit();
+            int exitCode = process.ExitCode;
             process.Close();
+            if (exitCode != 0)
+            {
+                throw new Exception("Conversion failed with exit code " + exitCode);
+            }
             MessageBox.Show("Completed conversion!");
         }
     }

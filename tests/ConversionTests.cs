@@ -94,6 +94,14 @@ namespace SimpleFFMPEG.Tests
             Assert.Contains("codec_name=h264", Probe("youtube.mp4"));
         }
 
+        [Fact]
+        public void ConversionThatFailsIsNotReportedAsCompleted()
+        {
+            File.Delete(Path.Combine(folder, "in.avi"));
+
+            Assert.NotEqual(0, Convert("out.mp4", "Quick Render 360p", "25").ExitCode);
+        }
+
         [Theory]
         [InlineData("out\".mp4", "25")]
         [InlineData("out.mp4", "25&x")]
